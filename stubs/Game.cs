@@ -35,7 +35,6 @@ namespace CG.Ship.Hull
 
     public enum SocketSize
     {
-        Small,
         Large,
     }
 

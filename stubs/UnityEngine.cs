@@ -419,9 +419,8 @@ namespace UnityEngine
 
     public class PhysicMaterial : Object { }
 
-    public abstract class Collider : Component
+    public abstract class Collider : Behaviour
     {
-        public bool enabled = true;
         public bool isTrigger;
         public PhysicMaterial sharedMaterial;
 
