@@ -37,14 +37,14 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) => SourceName = sourceName;
+        readonly string sourceName;
 
-        public string SourceName { get; }
+        public ManualLogSource(string sourceName) => this.sourceName = sourceName;
 
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error", data);
 
-        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{SourceName}] {data}");
+        void Log(string level, object data) => Console.WriteLine($"[{level,-7}:{sourceName}] {data}");
     }
 }
