@@ -70,7 +70,8 @@ public static class Host
         Box(ship, "Walking/Pillar_R", 12.3f, 1.5f, -8, 1.6f, 3, 1);
         var blockL = Box(ship, "Walking/Block_L", -10, 1.5f, -8, 1, 3, 1);
         socket6.DisableWhenOccupied = new[] { At(ship, "Socket6/Cover", -6, 1, -8), blockL.gameObject };
-        socket6.ConnectedColliders = new Collider[] { Box(ship, "Socket6/Frame", -6, 1.9f, -8, 1, 1, 1) };
+        var frame = Box(ship, "Socket6/Frame", -6, 1.9f, -8, 1, 1, 1);
+        socket6.ConnectedColliders = new Collider[] { frame, frame.gameObject.AddComponent<SphereCollider>() };
 
         // The hallway walls where the new cells go, one that can be read and one that can't.
         At(ship, Hallway + "RightWing_Hallway/MTM_Striker_Interior_RightWing_Hallway/Wall_R", 10, 0, -8).AddComponent<MeshFilter>().sharedMesh = wall;

@@ -325,8 +325,8 @@ namespace StrikerExtraModules
 			// Components are checked through their GameObjects, so entries that fall outside the
 			// copy are dropped and null entries are removed.
 			var kept = KeepOwn(root, items?.Select(c => c != null ? c.gameObject : null).ToArray(), field, number);
-			// GetComponent can give null if a kept object lacks T.
-			return kept == null ? null : kept.Select(go => go.GetComponent<T>()).ToArray();
+			// Each kept entry stays the component it was, so two on one object are both kept.
+			return kept == null ? null : items.Where(c => c != null && kept.Contains(c.gameObject)).ToArray();
 		}
 		static GameObject[] KeepOwn(Transform root, GameObject[] items, string field, int number)
 		{

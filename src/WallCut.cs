@@ -115,15 +115,16 @@ namespace StrikerExtraModules
 
         static Mesh ReadBack(Mesh mesh, string path)
         {
+            Mesh copy = null;
             try
             {
-                var copy = new Mesh { name = mesh.name, indexFormat = mesh.indexFormat };
+                copy = new Mesh { name = mesh.name, indexFormat = mesh.indexFormat };
                 copy.SetVertexBufferParams(mesh.vertexCount, mesh.GetVertexAttributes());
                 for (int s = 0; s < mesh.vertexBufferCount; s++)
                 {
                     using (var buffer = mesh.GetVertexBuffer(s))
                     {
-                        if (buffer == null) return Fail(path, $"no vertex buffer {s}");
+                        if (buffer == null) { Object.Destroy(copy); return Fail(path, $"no vertex buffer {s}"); }
                         // Reads the whole stream as bytes: count times stride.
                         var data = new byte[buffer.count * buffer.stride];
                         buffer.GetData(data);
@@ -133,7 +134,7 @@ namespace StrikerExtraModules
                 }
                 using (var buffer = mesh.GetIndexBuffer())
                 {
-                    if (buffer == null) return Fail(path, "no index buffer");
+                    if (buffer == null) { Object.Destroy(copy); return Fail(path, "no index buffer"); }
                     copy.SetIndexBufferParams(buffer.count, mesh.indexFormat);
                     // Reads the indices with the width they are stored in, 16-bit or 32-bit.
                     if (mesh.indexFormat == IndexFormat.UInt16)
@@ -167,6 +168,7 @@ namespace StrikerExtraModules
             }
             catch (System.Exception e)
             {
+                if (copy != null) Object.Destroy(copy);
                 return Fail(path, e.Message);
             }
         }

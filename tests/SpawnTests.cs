@@ -59,6 +59,7 @@ public class SpawnTests
 
         var alone = Sockets(Striker)[8];
         Assert.Equal(Striker.transform, alone.transform.parent);
+        Assert.Equal(new[] { typeof(BoxCollider), typeof(SphereCollider) }, alone.ConnectedColliders.Select(c => c.GetType()));
         Assert.Equal(new[] { alone.transform }, alone.DisableWhenOccupied.Concat(alone.ConnectedColliders.Select(c => c.gameObject)).Select(o => o.transform.parent).Distinct());
         Assert.Contains("Extra slot 2: DisableWhenOccupied entry \"Block_L\" belongs to the source slot, left out", Loaded.SpawnLog);
     }

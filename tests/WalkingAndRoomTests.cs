@@ -18,7 +18,7 @@ public class WalkingAndRoomTests
     {
         var log = Loaded.Log(() => Host.BuildWalkingScene(Striker));
         Assert.Contains("Walking colliders: Socket3 (Extra 1): 2 walking collider(s) in the cell, 1 turned off; " +
-            "Socket6 (Extra 2): 1 walking collider(s) in the cell, 0 turned off", log);
+            "Socket6 (Extra 2): 2 walking collider(s) in the cell, 0 turned off", log);
     }
 
     [Fact]
