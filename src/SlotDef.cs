@@ -1,9 +1,4 @@
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
-using System.Linq;
-using VC.Common.PlayerShip;
-using Gameplay.Defects;
 
 namespace StrikerExtraModules
 {

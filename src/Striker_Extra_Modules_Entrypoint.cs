@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using System.Collections.Generic;
@@ -8,7 +7,6 @@ using Gameplay.DataTables;
 using CG;
 using CG.Ship.Hull;
 using CG.Game.SpaceObjects.Controllers;
-using Gameplay.Power;
 using Gameplay.Atmosphere;
 using Gameplay.Defects;
 

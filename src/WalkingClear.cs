@@ -4,7 +4,6 @@ using System.Linq;
 using CG.Ship.Hull;
 using HarmonyLib;
 using UnityEngine;
-using StrikerExtraModules;
 
 namespace StrikerExtraModules
 {

@@ -1,9 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using CG.Ship.Hull;
 using UnityEngine;
 using UnityEngine.Rendering;
-using StrikerExtraModules;
 
 namespace StrikerExtraModules
 {
