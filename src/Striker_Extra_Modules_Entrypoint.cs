@@ -244,10 +244,10 @@ namespace StrikerExtraModules
 					continue; // the copied room's own parts, the sockets' and the modules' own colliders
 				if (!WorldBox(collider, out var min, out var max))
 					continue;
-				var inSlot = max - min;
+				var size = max - min;
 				// A side over 7 units is larger than one cell of SlotSize 4 plus its walls, so
 				// such colliders are taken to be shared hull pieces.
-				if (inSlot.x > 7f || inSlot.y > 7f || inSlot.z > 7f)
+				if (size.x > 7f || size.y > 7f || size.z > 7f)
 					continue; // too big to be a floor or a wall of one room
 				var middle = toCell.MultiplyPoint3x4((min + max) * 0.5f);
 				if (Mathf.Abs(middle.x) > reach.x || Mathf.Abs(middle.y) > reach.y || Mathf.Abs(middle.z) > reach.z)
@@ -392,8 +392,8 @@ namespace StrikerExtraModules
 					continue;
 				if (!WorldBox(collider, out var min, out var max))
 					continue;
-				var inSlot = max - min;
-				if (inSlot.x > 7f || inSlot.y > 7f || inSlot.z > 7f)
+				var size = max - min;
+				if (size.x > 7f || size.y > 7f || size.z > 7f)
 					continue; // too big to be a wall or floor of one cell
 				// Colliders that don't overlap the cell at all are skipped without a log line;
 				// only those that touch it are reported.
@@ -407,7 +407,7 @@ namespace StrikerExtraModules
 					collider.enabled = false;
 					cleared++;
 				}
-				Plugin.Log.LogInfo($"Extra slot {number}: walking collider {path} (size {inSlot.x:0.0} {inSlot.y:0.0} {inSlot.z:0.0}) {(inside ? "turned off, it's inside the cell" : "kept, it only reaches in")}");
+				Plugin.Log.LogInfo($"Extra slot {number}: walking collider {path} (size {size.x:0.0} {size.y:0.0} {size.z:0.0}) {(inside ? "turned off, it's inside the cell" : "kept, it only reaches in")}");
 			}
 			return $"{cleared} collider(s) cleared from the cell";
 		}
@@ -458,17 +458,17 @@ namespace StrikerExtraModules
 		// whether a world box, turned into the cell's space, overlaps the cell's box of the given half size
 		static bool Reaches(Vector3 min, Vector3 max, Matrix4x4 toCell, Vector3 half)
 		{
-			var min_ = Vector3.positiveInfinity;
-			var max_ = Vector3.negativeInfinity;
+			var cellMin = Vector3.positiveInfinity;
+			var cellMax = Vector3.negativeInfinity;
 			for (int i = 0; i < 8; i++)
 			{
 				// The world box's corners are turned into cell space and boxed again, so a cell
 				// that is turned still gets a conservative overlap test.
 				var local = toCell.MultiplyPoint3x4(new Vector3((i & 1) == 0 ? min.x : max.x, (i & 2) == 0 ? min.y : max.y, (i & 4) == 0 ? min.z : max.z));
-				min_ = Vector3.Min(min_, local);
-				max_ = Vector3.Max(max_, local);
+				cellMin = Vector3.Min(cellMin, local);
+				cellMax = Vector3.Max(cellMax, local);
 			}
-			return min_.x <= half.x && max_.x >= -half.x && min_.y <= half.y && max_.y >= -half.y && min_.z <= half.z && max_.z >= -half.z;
+			return cellMin.x <= half.x && cellMax.x >= -half.x && cellMin.y <= half.y && cellMax.y >= -half.y && cellMin.z <= half.z && cellMax.z >= -half.z;
 		}
 
 		// a transform's path of names from the given root
