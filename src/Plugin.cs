@@ -46,7 +46,7 @@ namespace StrikerExtraModules
                 // A vanilla socket index, so it only means a right-wing slot while the game's
                 // socket order stays as it is.
                 SourceSocket = 3,
-                Offset = new Vector3(4f, 0f, 0f),
+                Offset = new Vector3(ExtraSlots.SlotSize, 0f, 0f),
                 CutCenter = new Vector3(0.1f, 1.5f, -2f),
                 Remove = new[]
                 {
@@ -62,7 +62,7 @@ namespace StrikerExtraModules
             new SlotDef
             {
                 SourceSocket = 6,
-                Offset = new Vector3(-4f, 0f, 0f),
+                Offset = new Vector3(-ExtraSlots.SlotSize, 0f, 0f),
                 CutCenter = new Vector3(-0.1f, 1.5f, -2f),
                 Remove = new[]
                 {
